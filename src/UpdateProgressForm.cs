@@ -337,7 +337,8 @@ namespace FwUpdate
         {
             // 更新HUD FW
             Console.WriteLine("@@@@@timer5_Tick() - 1");
-            timer2.Enabled = false;
+            // Runs once: timer4 stops on its first tick.
+            timer4.Enabled = false;
             // Do restart MCU
             _host.DisconnectDevice();
             if (!_host.ConnectDevice4HUD("COM5"))
