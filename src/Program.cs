@@ -104,9 +104,9 @@ namespace FwUpdate
         [MTAThread]
         static void Main()
         {
-            // CodeBase gives the executable's path, and firmware is looked up in a Firmware folder
-            // beside it.
-            string mydoc = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+            // CodeBase gives the executable's location as a URI, and firmware is looked up in a
+            // Firmware folder beside it.
+            string mydoc = System.IO.Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
             SystemConfig.SearchPath = mydoc + "\\Firmware";
 
             // The taskbar is hidden for the whole run and shown again once MainForm closes and Run
