@@ -17,10 +17,10 @@ namespace FwUpdate.Tests
         public const string VersionError = "更新失敗（版本錯誤）,請退出SD卡...";
         const string ResidentApplication = @"\ResidentFlash\EL828\EL828.exe";
 
-        public static UpdateProgressForm Show(Device device, string image = Image)
+        public static UpdateProgressForm Show(Device device)
         {
             SystemConfig.SearchPath = device.Folder;
-            UpdateProgressForm form = new UpdateProgressForm(new ISPHost(), new HexFile(device.WriteFile("firmware.hex", image)));
+            UpdateProgressForm form = new UpdateProgressForm(new ISPHost(), new HexFile(device.WriteFile("firmware.hex", Image)));
             form.Show();
             return form;
         }
