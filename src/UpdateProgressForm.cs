@@ -381,7 +381,10 @@ namespace FwUpdate
             // Update are received.
             _host.OnProgress += new OnProgressEventHandler(_host_OnProgress);
             if (!_host.ConnectDevice4TP("COM5"))
+            {
                 Close();
+                return;
+            }
 
             _host.Update(_hexFile);
         }

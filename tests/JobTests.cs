@@ -17,10 +17,10 @@ namespace FwUpdate.Tests
         public const string VersionError = "更新失敗（版本錯誤）,請退出SD卡...";
         const string ResidentApplication = @"\ResidentFlash\EL828\EL828.exe";
 
-        public static UpdateProgressForm Show(Device device)
+        public static UpdateProgressForm Show(Device device, ISPHost host)
         {
             SystemConfig.SearchPath = device.Folder;
-            UpdateProgressForm form = new UpdateProgressForm(new ISPHost(), new HexFile(device.WriteFile("firmware.hex", Image)));
+            UpdateProgressForm form = new UpdateProgressForm(host, new HexFile(device.WriteFile("firmware.hex", Image)));
             form.Show();
             return form;
         }
@@ -49,9 +49,9 @@ namespace FwUpdate.Tests
         /// <summary>
         /// Shows the update window with these settings and a copy of Update.exe (file version
         /// 1.0.0.0) as the resident application, and runs it until no timer is left. Gives the
-        /// text after Load and whether the Close button came.
+        /// text after Load, whether the Close button came and the steps the host raised.
         /// </summary>
-        public static Tuple<string, bool> CheckVersion(string settings)
+        public static Tuple<string, bool, string> CheckVersion(string settings)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ResidentApplication));
             File.Copy(typeof(UpdateProgressForm).Assembly.Location, ResidentApplication, true);
@@ -60,7 +60,10 @@ namespace FwUpdate.Tests
                 using (Device device = new Device(start: false))
                 {
                     device.WriteFile("Setting.ini", settings);
-                    UpdateProgressForm form = Show(device);
+                    ISPHost host = new ISPHost();
+                    List<ISP_Message> steps = new List<ISP_Message>();
+                    host.OnProgress += (sender, args) => { lock (steps) steps.Add(args.Command); };
+                    UpdateProgressForm form = Show(device, host);
                     string text = form.Controls.OfType<Label>().Single().Text;
                     Button close = form.Controls.OfType<Button>().Single();
                     ProgressBar bar = form.Controls.OfType<ProgressBar>().Single();
@@ -70,7 +73,9 @@ namespace FwUpdate.Tests
                     bool closeShown = !form.IsDisposed && close.Visible;
                     close.PerformClick();
                     Assert.True(form.IsDisposed);
-                    return Tuple.Create(text, closeShown);
+                    // An update started on the unconnected host would raise its steps by now.
+                    Device.Until(() => false, 0.5);
+                    lock (steps) return Tuple.Create(text, closeShown, String.Join(",", steps));
                 }
             }
             finally
@@ -82,13 +87,13 @@ namespace FwUpdate.Tests
         [Fact]
         public void VersionCheck_Passes()
         {
-            Assert.Equal(Tuple.Create("Initialization...", false), CheckVersion("CheckVersion=1.0.*.*"));
+            Assert.Equal(Tuple.Create("Initialization...", false, ""), CheckVersion("CheckVersion=1.0.*.*"));
         }
 
         [Fact]
         public void VersionCheck_Fails_ShowsClose()
         {
-            Assert.Equal(Tuple.Create(VersionError, true), CheckVersion("CheckVersion=2.*.*.*"));
+            Assert.Equal(Tuple.Create(VersionError, true, ""), CheckVersion("CheckVersion=2.*.*.*"));
         }
     }
 
@@ -108,7 +113,7 @@ namespace FwUpdate.Tests
             {
                 File.Delete(@"\USB Disk\Update.exe");
             }
-            UpdateProgressForm form = JobTests.Show(Device);
+            UpdateProgressForm form = JobTests.Show(Device, new ISPHost());
             Label label = form.Controls.OfType<Label>().Single();
             label.TextChanged += (sender, e) => Texts.Add(label.Text);
             Device.Until(() => Device.Log.Contains("device: RESET HUD"), 20);

@@ -38,7 +38,7 @@ namespace FwUpdate.Tests
         {
             using (Device device = new Device(flashKiB: 1))
             {
-                UpdateProgressForm form = JobTests.Show(device);
+                UpdateProgressForm form = JobTests.Show(device, new ISPHost());
                 Label label = form.Controls.OfType<Label>().Single();
                 Device.Until(() => label.Text.Contains("failed"), 10);
                 Assert.Equal("Write Program at 0x00000800 failed: refused", label.Text);
