@@ -244,7 +244,7 @@ namespace FwUpdate
 
             // The bar also counts the ticks, and timer1 stops once it reaches 3. If the bar
             // already holds 3 or more, the first tick ends it.
-            progressBar1.Value += 1;
+            progressBar1.Value = Math.Min(progressBar1.Value + 1, progressBar1.Maximum);
             if (progressBar1.Value >= 3)
             {
                 // The handler is detached before disconnecting, so no further events reach this
