@@ -342,7 +342,10 @@ namespace FwUpdate
             // Do restart MCU
             _host.DisconnectDevice();
             if (!_host.ConnectDevice4HUD("COM5"))
+            {
                 Close();
+                return;
+            }
             // 檢查 USB 上是否有 Update.exe ; 
             string FileName;
             FileName = @"\USB Disk\Update.exe";
