@@ -147,8 +147,7 @@ namespace FwUpdate
         {
             // The enum's numeric value is the payload, so changing ISP_Message values changes the
             // codes the receiving window gets.
-            UInt32 Windows = (UInt32)args.Command;
-            Program.SendMessage2AP(Windows);
+            Program.SendMessage2AP((UInt32)args.Command);
 
             switch (args.Command)
             {
@@ -317,7 +316,7 @@ namespace FwUpdate
             // are skipped, and an empty list deletes nothing.
             for (int i = 0; i < displayFile.Count; i++)
             {
-                str = (string)displayFile[i];
+                str = displayFile[i];
                 if (File.Exists(str))
                 {
                     File.Delete(str);
@@ -403,14 +402,12 @@ namespace FwUpdate
             //firmware version check
             string brivovoInfo = WinCE32API.GetVersionInfo(@"\ResidentFlash\EL828\EL828.exe");
             Setting stt = Setting.GetInstance();
-            string str = "";
             List<string> displayFile = stt.GetSetting(Setting.strSettingKeyCheckVersion);
             string[] ApVerInfo = brivovoInfo.Split('.');
             bool bRes = true;
             for (int i = 0; i < displayFile.Count; i++)
             {
-                str = (string)displayFile[i];
-                string[] TmpVerInfo = str.Split('.');
+                string[] TmpVerInfo = displayFile[i].Split('.');
                 // Patterns with a different number of parts are skipped. Every same-length pattern
                 // must match, one mismatch fails the check, and an empty list passes.
                 if (TmpVerInfo.Length == ApVerInfo.Length)
