@@ -106,8 +106,8 @@ namespace FwUpdate
         {
             // CodeBase gives the executable's location as a URI, and firmware is looked up in a
             // Firmware folder beside it.
-            string mydoc = System.IO.Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
-            SystemConfig.SearchPath = mydoc + "\\Firmware";
+            string appFolder = System.IO.Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
+            SystemConfig.SearchPath = appFolder + "\\Firmware";
 
             // The taskbar is hidden for the whole run and shown again once MainForm closes and Run
             // returns.
@@ -140,13 +140,13 @@ namespace FwUpdate
             return 0;
         }
 
-        public static int SendMessage2AP(UInt32 index)
+        public static int SendMessage2AP(UInt32 command)
         {
             IntPtr HWND;
             // The receiver is looked up by the window title "Update" on every call, not by class.
             HWND = FindWindowW(null, "Update");
             // Message 8888 carries the ISP command code in wParam and 1 in lParam.
-            SendMessage(HWND, 8888, index, 1);
+            SendMessage(HWND, 8888, command, 1);
             return 0;
         }
 

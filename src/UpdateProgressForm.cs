@@ -311,12 +311,12 @@ namespace FwUpdate
             Setting stt = Setting.GetInstance();
             
             string str = "";
-            List<string> displayFile = stt.GetSetting(Setting.strSettingKeyDeleteFile);
+            List<string> deleteFiles = stt.GetSetting(Setting.strSettingKeyDeleteFile);
             // Each path listed under strSettingKeyDeleteFile is deleted if present. Missing paths
             // are skipped, and an empty list deletes nothing.
-            for (int i = 0; i < displayFile.Count; i++)
+            for (int i = 0; i < deleteFiles.Count; i++)
             {
-                str = displayFile[i];
+                str = deleteFiles[i];
                 if (File.Exists(str))
                 {
                     File.Delete(str);
@@ -402,12 +402,12 @@ namespace FwUpdate
             //firmware version check
             string brivovoInfo = WinCE32API.GetVersionInfo(@"\ResidentFlash\EL828\EL828.exe");
             Setting stt = Setting.GetInstance();
-            List<string> displayFile = stt.GetSetting(Setting.strSettingKeyCheckVersion);
+            List<string> versionPatterns = stt.GetSetting(Setting.strSettingKeyCheckVersion);
             string[] ApVerInfo = brivovoInfo.Split('.');
             bool bRes = true;
-            for (int i = 0; i < displayFile.Count; i++)
+            for (int i = 0; i < versionPatterns.Count; i++)
             {
-                string[] TmpVerInfo = displayFile[i].Split('.');
+                string[] TmpVerInfo = versionPatterns[i].Split('.');
                 // Patterns with a different number of parts are skipped. Every same-length pattern
                 // must match, one mismatch fails the check, and an empty list passes.
                 if (TmpVerInfo.Length == ApVerInfo.Length)
