@@ -90,7 +90,7 @@ namespace FwUpdate
         [DllImport("coredll.dll")]
         static extern IntPtr FindWindowW(string lpClassName, string lpWindowName);
         [DllImport("coredll.dll")]
-        static extern bool ShowWindow(IntPtr hWnd, uint nCmdShow);
+        static extern bool ShowWindow(IntPtr hWnd, WindowShowStyle nCmdShow);
         /// <summary>
         /// SendMessage returns only after the target window has handled the message, so each
         /// progress step waits on the receiver.
@@ -130,11 +130,11 @@ namespace FwUpdate
             if (hwnd != IntPtr.Zero)
                 if (mode)
                 {
-                    ShowWindow(hwnd, 0);
+                    ShowWindow(hwnd, WindowShowStyle.Hide);
                 }
                 else
                 {
-                    ShowWindow(hwnd, 1);
+                    ShowWindow(hwnd, WindowShowStyle.ShowNormal);
                 }
 
             return 0;
